@@ -8,15 +8,8 @@ using Xunit;
 // (XDG_DATA_HOME) and the temp folder (TMPDIR) in new empty folders.
 public class ConsoleTests
 {
-    private readonly string dataHome = NewFolder();
-    private readonly string temp = NewFolder();
-
-    private static string NewFolder()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "setup-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(path);
-        return path;
-    }
+    private readonly string dataHome = WizardTests.NewFolder();
+    private readonly string temp = WizardTests.NewFolder();
 
     private int Run(string path, out string output, out string error)
     {

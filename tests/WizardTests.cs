@@ -11,7 +11,7 @@ using Xunit;
 // each run with LocalApplicationData (XDG_DATA_HOME) in a new empty folder.
 public class WizardTests
 {
-    private static string NewFolder()
+    internal static string NewFolder()
     {
         string path = Path.Combine(Path.GetTempPath(), "setup-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
